@@ -3,6 +3,13 @@ using System.Globalization;
 
 namespace Renvatec.Protocol;
 
+public enum DisplayDataType { UInt16, Int16, UInt32, Int32, Float32, UInt64, Int64, Float64 }
+
+/// <summary>
+/// Abcd comes first, so an unset order reads as the big-endian wire order.
+/// </summary>
+public enum ByteOrder { Abcd, Badc, Cdab, Dcba }
+
 public sealed record DecodedDataValue(
     int Address,
     string RawHex,

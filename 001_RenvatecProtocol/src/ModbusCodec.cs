@@ -2,8 +2,29 @@ using System.Buffers.Binary;
 
 namespace Renvatec.Protocol;
 
+/// <summary>
+/// The values are the function codes put on the wire.
+/// </summary>
+public enum ModbusFunction : byte
+{
+    ReadCoils = 1, ReadDiscreteInputs = 2, ReadHoldingRegisters = 3, ReadInputRegisters = 4,
+    WriteSingleCoil = 5, WriteSingleRegister = 6, WriteMultipleCoils = 15, WriteMultipleRegisters = 16
+}
+
+/// <summary>
+/// The values are the exception codes a device sends after a function code with its high bit set.
+/// </summary>
+public enum ModbusExceptionCode : byte
+{
+    IllegalFunction = 1, IllegalDataAddress = 2, IllegalDataValue = 3, ServerDeviceFailure = 4, Acknowledge = 5,
+    ServerDeviceBusy = 6, MemoryParityError = 8, GatewayPathUnavailable = 10, GatewayTargetDeviceFailedToRespond = 11
+}
+
 public static class ModbusCodec
 {
+    public const int MaxReadBits = 2000;
+    public const int MaxReadRegisters = 125;
+
     public static byte[] EncodeAscii(ModbusRequest request)
     {
         // ASCII frame is unit id, PDU and LRC as hex text between ':' and CRLF.
@@ -55,7 +76,7 @@ public static class ModbusCodec
         // Per-request limits: 2000 bits for coils and inputs, 125 registers, which keeps the byte
         // count of the response inside one byte.
         var maximum = function is ModbusFunction.ReadCoils or ModbusFunction.ReadDiscreteInputs
-            ? 2000 : 125;
+            ? MaxReadBits : MaxReadRegisters;
         if (quantity == 0 || quantity > maximum)
         {
             throw new ArgumentOutOfRangeException(nameof(quantity));

@@ -2,6 +2,9 @@ using Renvatec.Domain;
 
 namespace Renvatec.Application;
 
+public enum AlarmLevel { Normal, Low, High }
+public enum AlarmTransitionKind { Activated, Recovered }
+
 public sealed record AlarmTransition(
     string Key,
     AlarmLevel Previous,

@@ -1,5 +1,13 @@
 namespace Renvatec.Application;
 
+/// <summary>
+/// Tries one baud rate and reports what the bus answered at it.
+/// </summary>
+public interface IBaudRateProbe
+{
+    Task<ScanEvidence> ProbeAsync(int baudRate, CancellationToken cancellationToken);
+}
+
 public sealed class BaudRateScanner
 {
     /// <summary>

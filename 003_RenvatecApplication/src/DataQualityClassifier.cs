@@ -18,7 +18,7 @@ public static class DataQualityClassifier
 
         if (result?.Response?.IsException == true)
         {
-            return DataQuality.DeviceException;
+            return DataQuality.ExceptionResponse;
         }
 
         return result?.Error is null ? DataQuality.Unknown : FromException(result.Error);
@@ -35,12 +35,12 @@ public static class DataQualityClassifier
 
         if (error is IOException or System.Net.Sockets.SocketException or ObjectDisposedException)
         {
-            return DataQuality.CommunicationFailure;
+            return DataQuality.Disconnected;
         }
 
         if (error is InvalidDataException or FormatException or ArgumentException)
         {
-            return DataQuality.InvalidResponse;
+            return DataQuality.InvalidData;
         }
 
         if (error is ModbusProtocolException)

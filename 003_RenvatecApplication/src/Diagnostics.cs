@@ -3,6 +3,8 @@ using Renvatec.Domain;
 
 namespace Renvatec.Application;
 
+public enum TrafficDirection { Transmit, Receive, Error }
+
 /// <summary>
 /// Elapsed is null when no round-trip time applies to the captured frame.
 /// </summary>

@@ -3,6 +3,47 @@ using Renvatec.Domain;
 namespace Renvatec.Application;
 
 /// <summary>
+/// Checks a signed licence and returns its snapshot; throws when the signature or content is wrong.
+/// </summary>
+public interface ILicenseVerifier
+{
+    LicenseSnapshot Verify(string payloadBase64Url, string signatureBase64Url);
+}
+
+public interface ILicensePolicy
+{
+    bool IsAllowed(Capability capability, LicenseSnapshot snapshot, DateTimeOffset now, out string reason);
+}
+
+/// <summary>
+/// LoadAsync gives null when nothing is cached.
+/// </summary>
+public interface ILicenseCache
+{
+    Task<LicenseCacheEntry?> LoadAsync(CancellationToken cancellationToken);
+    Task SaveAsync(LicenseCacheEntry entry, CancellationToken cancellationToken);
+    Task ClearAsync(CancellationToken cancellationToken);
+}
+
+public interface ILicenseActivationService
+{
+    bool IsConfigured { get; }
+    Task<LicenseServiceResult> ActivateAsync(LicenseActivationRequest request, CancellationToken cancellationToken);
+    Task<LicenseServiceResult> RefreshAsync(LicenseRefreshRequest request, CancellationToken cancellationToken);
+    Task DeactivateAsync(LicenseDeactivationRequest request, CancellationToken cancellationToken);
+}
+
+public interface ILicenseDeviceIdentityProvider
+{
+    LicenseDeviceIdentity GetCurrent();
+}
+
+public interface ILicenseClock
+{
+    DateTimeOffset UtcNow { get; }
+}
+
+/// <summary>
 /// Offline activation request written to disk by ExportOfflineRequestAsync; each export carries a
 /// fresh RequestId and a 24-byte random nonce, so two exports from one device never match.
 /// </summary>

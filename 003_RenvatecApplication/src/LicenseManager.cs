@@ -231,7 +231,7 @@ public sealed partial class LicenseManager : IDisposable
             throw new InvalidDataException($"不支持的许可证信封版本 {envelope.SchemaVersion}。");
         DateTimeOffset localNow = _clock.UtcNow;
         LicenseSnapshot verified = VerifyAndEvaluate(envelope, localNow, serviceUnavailable: false);
-        if (verified.State == LicenseState.Invalid)
+        if (verified.State == LicenseState.VerificationFailed)
             throw new InvalidOperationException(verified.Reason);
 
         // A server time more than a day ahead of local time is ignored; the stored last-trusted
@@ -262,7 +262,7 @@ public sealed partial class LicenseManager : IDisposable
                 throw new InvalidDataException($"不支持的本地许可证版本 {envelope.SchemaVersion}。");
             DateTimeOffset now = _clock.UtcNow;
             LicenseSnapshot snapshot = VerifyAndEvaluate(envelope, now, serviceUnavailable: false);
-            if (snapshot.State == LicenseState.Invalid)
+            if (snapshot.State == LicenseState.VerificationFailed)
                 throw new InvalidOperationException(snapshot.Reason);
             // Re-caches the portable license so the next start loads it from the cache.
             await _cache.SaveAsync(new LicenseCacheEntry(CurrentSchemaVersion, envelope, now, now), cancellationToken).ConfigureAwait(false);
@@ -310,7 +310,7 @@ public sealed partial class LicenseManager : IDisposable
             byte[] actual = Encoding.UTF8.GetBytes(DeviceIdentity.DeviceBindingHash);
             byte[] expected = Encoding.UTF8.GetBytes(snapshot.DeviceBindingHash);
             if (!CryptographicOperations.FixedTimeEquals(expected, actual))
-                return snapshot with { State = LicenseState.Invalid, Reason = "许可证绑定到另一台设备。" };
+                return snapshot with { State = LicenseState.VerificationFailed, Reason = "许可证绑定到另一台设备。" };
         }
         return Evaluate(snapshot, now, serviceUnavailable);
     }
@@ -329,13 +329,13 @@ public sealed partial class LicenseManager : IDisposable
             return snapshot with { State = LicenseState.ClockInvalid, Reason = "许可证签发时间晚于当前系统时间。" };
 
         // Permanent plans ignore ExpiresAt and GraceEndsAt entirely.
-        if (snapshot.Plan == LicensePlan.Permanent)
-            return snapshot with { State = serviceUnavailable ? LicenseState.OfflineGrace : LicenseState.Active };
+        if (snapshot.Plan == LicensePlan.Perpetual)
+            return snapshot with { State = serviceUnavailable ? LicenseState.ServiceUnavailable : LicenseState.Active };
 
         if (snapshot.ExpiresAt is { } expiresAt && expiresAt > now)
-            return snapshot with { State = serviceUnavailable ? LicenseState.OfflineGrace : LicenseState.Active };
+            return snapshot with { State = serviceUnavailable ? LicenseState.ServiceUnavailable : LicenseState.Active };
         if (snapshot.GraceEndsAt is { } graceEndsAt && graceEndsAt > now)
-            return snapshot with { State = serviceUnavailable ? LicenseState.OfflineGrace : LicenseState.RefreshGrace };
+            return snapshot with { State = serviceUnavailable ? LicenseState.ServiceUnavailable : LicenseState.GracePeriod };
         return snapshot with { State = LicenseState.Expired, Reason = "许可证已到期。" };
     }
 

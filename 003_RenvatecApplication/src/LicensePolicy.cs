@@ -10,17 +10,17 @@ public sealed class LicensePolicy : ILicensePolicy
 {
     public bool IsAllowed(Capability capability, LicenseSnapshot snapshot, DateTimeOffset now, out string reason)
     {
-        if (capability is Capability.ViewExistingRecords or Capability.ExportExistingRecords)
+        if (capability is Capability.OpenProject or Capability.ExportData)
         {
             reason = string.Empty;
             return true;
         }
 
         // A missing ExpiresAt counts as not expired.
-        bool notExpired = snapshot.Plan == LicensePlan.Permanent || snapshot.ExpiresAt is null || snapshot.ExpiresAt > now;
-        bool graceAvailable = snapshot.State is LicenseState.RefreshGrace or LicenseState.OfflineGrace
+        bool notExpired = snapshot.Plan == LicensePlan.Perpetual || snapshot.ExpiresAt is null || snapshot.ExpiresAt > now;
+        bool graceAvailable = snapshot.State is LicenseState.GracePeriod or LicenseState.ServiceUnavailable
             && snapshot.GraceEndsAt > now;
-        bool stateAllows = snapshot.State is LicenseState.Active or LicenseState.RefreshGrace or LicenseState.OfflineGrace;
+        bool stateAllows = snapshot.State is LicenseState.Active or LicenseState.GracePeriod or LicenseState.ServiceUnavailable;
         bool allowed = (notExpired || graceAvailable)
                        && stateAllows
                        && snapshot.Entitlements.Contains(capability);

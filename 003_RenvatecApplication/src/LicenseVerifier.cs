@@ -54,12 +54,12 @@ public sealed class EcdsaLicenseVerifier : ILicenseVerifier, IDisposable
             || document.MajorVersion != _expectedMajorVersion)
             throw new InvalidOperationException("The license is for another product or major version.");
         // A signed license must name a real plan; only the unlicensed state lacks one.
-        if (document.Plan == LicensePlan.Unlicensed)
+        if (document.Plan == LicensePlan.None)
             throw new InvalidOperationException("An activated license must specify a plan.");
         if (document.Entitlements is null)
             throw new InvalidOperationException("The license entitlements are missing.");
         // Fixed-term plans need an expiry; other plans may leave it null.
-        if (document.Plan is LicensePlan.ThreeMonth or LicensePlan.OneYear && document.ExpiresAt is null)
+        if (document.Plan is LicensePlan.Monthly or LicensePlan.Annual && document.ExpiresAt is null)
             throw new InvalidOperationException("Subscription licenses must specify an expiry time.");
 
         var entitlements = new HashSet<Capability>();
@@ -69,8 +69,8 @@ public sealed class EcdsaLicenseVerifier : ILicenseVerifier, IDisposable
             if (Enum.TryParse<Capability>(item, ignoreCase: true, out var capability))
                 entitlements.Add(capability);
         // These two capabilities are always granted, whatever the license lists.
-        entitlements.Add(Capability.ViewHistory);
-        entitlements.Add(Capability.CsvExport);
+        entitlements.Add(Capability.OpenProject);
+        entitlements.Add(Capability.ExportData);
 
         return new LicenseSnapshot(document.Plan, document.State, document.Product,
             document.MajorVersion, entitlements, document.ExpiresAt, document.GraceEndsAt, document.Reason,

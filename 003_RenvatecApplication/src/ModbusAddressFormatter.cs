@@ -2,6 +2,8 @@ using Renvatec.Protocol;
 
 namespace Renvatec.Application;
 
+public enum AddressDisplayMode { ProtocolZeroBased, OneBased, Traditional }
+
 public static class ModbusAddressFormatter
 {
     /// <summary>

@@ -3,6 +3,8 @@ using Renvatec.Protocol;
 
 namespace Renvatec.Application;
 
+public enum ModbusWireFormat { Rtu, Ascii }
+
 /// <summary>Serial Modbus over RTU or ASCII framing.</summary>
 public sealed class ModbusEncodedSession : IModbusSession, IAsyncDisposable
 {

@@ -51,7 +51,7 @@ public sealed class ModbusRtuSession : IModbusSession, IAsyncDisposable
             return new RequestResult(null, new PollRequestSkippedException("The stale polling request was skipped to prevent backlog."), TimeSpan.Zero);
         }
 
-        if (enqueue != QueueEnqueueResult.Enqueued)
+        if (enqueue != QueueEnqueueResult.Added)
         {
             return new RequestResult(null, new RequestQueueFullException("The serial request queue is full."), TimeSpan.Zero);
         }

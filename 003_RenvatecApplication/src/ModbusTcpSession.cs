@@ -7,26 +7,33 @@ namespace Renvatec.Application;
 /// Serialises all requests through one background worker so frames on the shared transport never
 /// interleave; transaction ids come from a wrapping 16-bit counter.
 /// </summary>
-public sealed class ModbusTcpSession(
-    ITransport transport,
-    TimeSpan timeout,
-    int capacity = 256,
-    int pollBacklogLimit = 32) : IModbusSession
+public sealed class ModbusTcpSession : IModbusSession
 {
+    private readonly ITransport transport;
+    private readonly TimeSpan timeout;
     private readonly CancellationTokenSource _shutdown = new();
-    private readonly PriorityRequestQueue<WorkItem> _queue = new(capacity);
+    private readonly PriorityRequestQueue<WorkItem> _queue;
     /// <summary>
     /// Poll backlog is clamped to 1..capacity, so polls can never fill the queue past capacity nor
     /// be blocked entirely.
     /// </summary>
-    private readonly int _pollBacklogLimit = Math.Clamp(pollBacklogLimit, 1, capacity);
+    private readonly int _pollBacklogLimit;
+    private readonly Task _worker;
+    private int _transactionId;
+    private int _disposeStarted;
+
     /// <summary>
     /// The worker starts as soon as the instance is constructed, before ConnectAsync; it simply
     /// waits on the queue until work arrives.
     /// </summary>
-    private readonly Task _worker = Task.Run(ProcessQueueAsync);
-    private int _transactionId;
-    private int _disposeStarted;
+    public ModbusTcpSession(ITransport transport, TimeSpan timeout, int capacity = 256, int pollBacklogLimit = 32)
+    {
+        this.transport = transport;
+        this.timeout = timeout;
+        _queue = new PriorityRequestQueue<WorkItem>(capacity);
+        _pollBacklogLimit = Math.Clamp(pollBacklogLimit, 1, capacity);
+        _worker = Task.Run(ProcessQueueAsync);
+    }
 
     public bool IsConnected => transport.IsConnected;
     public event Action<TrafficFrame>? TrafficObserved;

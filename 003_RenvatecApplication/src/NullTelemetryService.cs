@@ -1,5 +1,13 @@
 namespace Renvatec.Application;
 
+public interface ITelemetryService : IAsyncDisposable
+{
+    Task StartSessionAsync(IReadOnlyDictionary<string, object?>? properties = null, CancellationToken cancellationToken = default);
+    void Track(string eventName, IReadOnlyDictionary<string, object?>? properties = null);
+    Task EndSessionAsync(string exitReason, IReadOnlyDictionary<string, object?>? properties = null, CancellationToken cancellationToken = default);
+    Task FlushAsync(TimeSpan timeout, CancellationToken cancellationToken = default);
+}
+
 /// <summary>
 /// No-op telemetry; every method completes at once, so callers can await it freely without sending
 /// anything.

@@ -1,5 +1,7 @@
 namespace Renvatec.Application;
 
+public enum QueueEnqueueResult { Added, Full, PriorityLimitReached, Completed }
+
 /// <summary>
 /// One FIFO per priority, indexed by the enum's numeric value; lower values are served first.
 /// Assumes the enum values run 0..n-1.

@@ -2,6 +2,8 @@ using System.Globalization;
 
 namespace Renvatec.Application;
 
+public enum SerialPayloadFormat { Hex, Ascii, Mixed }
+
 public static class SerialPayloadCodec
 {
     /// <summary>

@@ -1,5 +1,7 @@
 namespace Renvatec.Application;
 
+public enum SerialMatchMode { Exact, Prefix, Contains, Masked }
+
 public static class SerialResponseMatcher
 {
     /// <summary>

@@ -50,12 +50,13 @@ public sealed class WorkspacePollingTask
     public byte FunctionCode { get; init; } = 3;
     /// <summary>
     /// Enum defaults use nameof, so renaming the enum member changes the stored text and older
-    /// files stop matching it.
+    /// files stop matching it. The enums are named in full because the properties share their
+    /// names.
     /// </summary>
-    public string UnitId { get; init; } = "1"; public string Address { get; init; } = "0"; public string AddressDisplayMode { get; init; } = nameof(ModbusAddressDisplayMode.ProtocolZeroBased);
+    public string UnitId { get; init; } = "1"; public string Address { get; init; } = "0"; public string AddressDisplayMode { get; init; } = nameof(Renvatec.Application.AddressDisplayMode.ProtocolZeroBased);
     public string Quantity { get; init; } = "10"; public string IntervalMilliseconds { get; init; } = "1000";
-    public string DisplayDataType { get; init; } = nameof(ModbusDataType.UInt16);
-    public string ByteOrder { get; init; } = nameof(ModbusByteOrder.Abcd);
+    public string DisplayDataType { get; init; } = nameof(Renvatec.Protocol.DisplayDataType.UInt16);
+    public string ByteOrder { get; init; } = nameof(Renvatec.Protocol.ByteOrder.Abcd);
     public string Scale { get; init; } = "1"; public string Offset { get; init; } = "0"; public string Unit { get; init; } = "";
     /// <summary>
     /// Comma-separated list of values for a multi-register write.

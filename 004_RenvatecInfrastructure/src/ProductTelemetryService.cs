@@ -10,6 +10,16 @@ using Renvatec.Application;
 
 namespace Renvatec.Infrastructure;
 
+/// <summary>
+/// Without an upload interval the queue is sent once a minute, which is also how often the
+/// session heartbeat is written.
+/// </summary>
+public sealed record TelemetryOptions(Uri ServerBaseUri, string DataDirectory, string ApplicationVersion, string BuildChannel,
+    TimeSpan? UploadInterval = null)
+{
+    public TimeSpan EffectiveUploadInterval => UploadInterval ?? TimeSpan.FromMinutes(1);
+}
+
 /// <summary>Telemetry is non-blocking and never stores reads, writes, paths, IP addresses, ports or customer data.</summary>
 public sealed class ProductTelemetryService : ITelemetryService, IAsyncDisposable
 {
