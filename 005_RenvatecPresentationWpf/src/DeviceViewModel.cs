@@ -1,10 +1,16 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using Renvatec.Application;
 using Renvatec.Domain;
 using Renvatec.Infrastructure;
 using Renvatec.Protocol;
 
 namespace Renvatec.Presentation.Wpf;
+
+/// <summary>
+/// ModbusTcp comes first, so a device without a saved mode connects over Modbus TCP.
+/// </summary>
+public enum ConnectionMode { ModbusTcp, ModbusUdp, RtuOverTcp, AsciiOverTcp, AsciiOverUdp, SerialRtu, SerialAscii }
 
 public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
 {

@@ -1,10 +1,13 @@
 using System.Collections.ObjectModel;
+using System.Net.Http;
 using System.Reflection;
 using Renvatec.Application;
 using Renvatec.Domain;
 using WApplication = System.Windows.Application;
 
 namespace Renvatec.Presentation.Wpf;
+
+public sealed record LicenseCapabilityRow(string Name, string State, string Foreground);
 
 /// <summary>
 /// Mirrors LicenseManager state for the license center. Call Dispose to drop the SnapshotChanged
@@ -94,20 +97,20 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         ? "许可证签名公钥已配置" : "尚未配置许可证签名公钥";
     public bool HasLicense => _manager.HasCachedLicense;
     /// <summary>
-    /// Expired, Revoked, DeviceMismatch, Invalid and any other state fall to the red default.
+    /// Expired, Revoked, DeviceMismatch, VerificationFailed and any other state fall to the red default.
     /// </summary>
     public string StateBackground => _manager.Snapshot.State switch
     {
         LicenseState.Active => "#E5F5ED",
-        LicenseState.Grace or LicenseState.ServiceUnavailable => "#FFF4D6",
-        LicenseState.NotActivated => "#E8F3F8",
+        LicenseState.GracePeriod or LicenseState.ServiceUnavailable => "#FFF4D6",
+        LicenseState.Unactivated => "#E8F3F8",
         _ => "#FDECEB"
     };
     public string StateForeground => _manager.Snapshot.State switch
     {
         LicenseState.Active => "#18794E",
-        LicenseState.Grace or LicenseState.ServiceUnavailable => "#9A6700",
-        LicenseState.NotActivated => "#0B6E99",
+        LicenseState.GracePeriod or LicenseState.ServiceUnavailable => "#9A6700",
+        LicenseState.Unactivated => "#0B6E99",
         _ => "#B42318"
     };
 
@@ -217,10 +220,10 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         // Rows are rebuilt from scratch each time, in this fixed order.
         Capabilities.Clear();
         AddCapability(Capability.OpenProject, "打开工程");
-        AddCapability(Capability.ViewData, "查看与导出数据");
-        AddCapability(Capability.ConnectDevice, "连接设备");
+        AddCapability(Capability.ExportData, "查看与导出数据");
+        AddCapability(Capability.Connect, "连接设备");
         AddCapability(Capability.Poll, "读取与轮询");
-        AddCapability(Capability.BusScan, "总线扫描");
+        AddCapability(Capability.Scan, "总线扫描");
         AddCapability(Capability.Write, "安全写入");
         RefreshCommands();
     }
@@ -236,8 +239,8 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     private static string PlanName(LicensePlan plan) => plan switch
     { LicensePlan.Monthly => "月付", LicensePlan.Annual => "年付", LicensePlan.Perpetual => "永久买断", _ => "无许可证" };
     private static string StateName(LicenseState state) => state switch
-    { LicenseState.NotActivated => "未激活", LicenseState.Active => "有效", LicenseState.Grace => "宽限期",
+    { LicenseState.Unactivated => "未激活", LicenseState.Active => "有效", LicenseState.GracePeriod => "宽限期",
       LicenseState.Expired => "已到期", LicenseState.Revoked => "已撤销", LicenseState.DeviceMismatch => "设备不匹配",
-      LicenseState.ServiceUnavailable => "服务不可用", LicenseState.Invalid => "验证失败", _ => state.ToString() };
+      LicenseState.ServiceUnavailable => "服务不可用", LicenseState.VerificationFailed => "验证失败", _ => state.ToString() };
     public void Dispose() => _manager.SnapshotChanged -= OnSnapshotChanged;
 }

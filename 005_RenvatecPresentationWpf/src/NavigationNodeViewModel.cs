@@ -2,6 +2,8 @@ using System.Collections.ObjectModel;
 
 namespace Renvatec.Presentation.Wpf;
 
+public enum NavigationNodeKind { Section, Device, Station, RegisterGroup }
+
 /// <summary>
 /// Tree node for a section, device, slave station or register group; which of Device, Task and
 /// UnitId apply depends on Kind.
