@@ -236,9 +236,9 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     }
     private void RefreshCommands()
     { ActivateCommand.NotifyCanExecuteChanged(); RefreshCommand.NotifyCanExecuteChanged(); DeactivateCommand.NotifyCanExecuteChanged(); ClearLocalCommand.NotifyCanExecuteChanged(); }
-    private static string PlanName(LicensePlan plan) => plan switch
+    internal static string PlanName(LicensePlan plan) => plan switch
     { LicensePlan.Monthly => "月付", LicensePlan.Annual => "年付", LicensePlan.Perpetual => "永久买断", _ => "无许可证" };
-    private static string StateName(LicenseState state) => state switch
+    internal static string StateName(LicenseState state) => state switch
     { LicenseState.Unactivated => "未激活", LicenseState.Active => "有效", LicenseState.GracePeriod => "宽限期",
       LicenseState.Expired => "已到期", LicenseState.Revoked => "已撤销", LicenseState.DeviceMismatch => "设备不匹配",
       LicenseState.ServiceUnavailable => "服务不可用", LicenseState.VerificationFailed => "验证失败", _ => state.ToString() };

@@ -99,7 +99,6 @@ public sealed class MainViewModel : BindableBase
     public string StatusMessage { get => _statusMessage; private set => Set(ref _statusMessage, value); }
     public string LicenseStatusText { get => _licenseStatusText; private set => Set(ref _licenseStatusText, value); }
 
-    public static IReadOnlyList<ReadFunctionOption> ReadFunctions => PollingTaskViewModel.ReadFunctions;
     public string ScanFirstUnit { get; set; } = "1";
     public string ScanLastUnit { get; set; } = "10";
     public ModbusFunction ScanFunction { get; set; } = ModbusFunction.ReadHoldingRegisters;
@@ -117,6 +116,7 @@ public sealed class MainViewModel : BindableBase
         device.Tasks.CollectionChanged += (_, _) => RebuildNavigation();
         Devices.Add(device);
         SelectedDevice = device;
+        SelectedTask = null;
         RebuildNavigation();
         return device;
     }
@@ -252,7 +252,7 @@ public sealed class MainViewModel : BindableBase
             }
         }
 
-        if (e.PropertyName == nameof(DeviceViewModel.IsConnected))
+        if (e.PropertyName is nameof(DeviceViewModel.IsConnected) or nameof(DeviceViewModel.IsSerial))
         {
             RefreshCommands();
         }
@@ -527,7 +527,7 @@ public sealed class MainViewModel : BindableBase
     private void UpdateLicenseStatus()
     {
         var snapshot = _license.Snapshot;
-        LicenseStatusText = $"授权：{snapshot.State} · {snapshot.Plan}" +
+        LicenseStatusText = $"授权：{LicenseCenterViewModel.StateName(snapshot.State)} · {LicenseCenterViewModel.PlanName(snapshot.Plan)}" +
                             (snapshot.ExpiresAt is { } expires ? $" · 到期 {expires.ToLocalTime():yyyy-MM-dd}" : "") +
                             (string.IsNullOrWhiteSpace(snapshot.Reason) ? "" : " · " + snapshot.Reason);
     }

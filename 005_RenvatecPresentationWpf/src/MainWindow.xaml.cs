@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     private readonly LicenseManager _license;
     private readonly ITelemetryService _telemetry;
     private readonly MainViewModel _viewModel;
-    private int _shutdownStarted;
+    private Task? _shutdown;
 
     public MainWindow(ITelemetryService telemetry)
     {
@@ -31,15 +31,29 @@ public partial class MainWindow : Window
     /// Runs once however often it is called: stops polls and recorders, disconnects the devices
     /// and releases the licence manager.
     /// </summary>
-    public async Task ShutdownAsync()
+    public Task ShutdownAsync() => _shutdown ??= ShutdownCoreAsync();
+
+    private async Task ShutdownCoreAsync()
     {
-        if (Interlocked.Exchange(ref _shutdownStarted, 1) != 0)
+        await _viewModel.ShutdownAsync();
+        _license.Dispose();
+    }
+
+    /// <summary>
+    /// App.OnExit waits for ShutdownAsync synchronously on the UI thread, where the awaits inside
+    /// could never resume; finishing it here first leaves OnExit a completed task.
+    /// </summary>
+    protected override async void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        base.OnClosing(e);
+        if (e.Cancel || _shutdown is { IsCompleted: true })
         {
             return;
         }
 
-        await _viewModel.ShutdownAsync();
-        _license.Dispose();
+        e.Cancel = true;
+        await ShutdownAsync();
+        Close();
     }
 
     private void Navigation_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) =>
