@@ -17,8 +17,8 @@ public sealed class WindowsLicenseDeviceIdentityProvider(string product) : ILice
     }
 
     /// <summary>
-    /// Windows keeps its install GUID in the registry; other systems keep /etc/machine-id. The
-    /// machine name is the last resort when neither can be read.
+    /// Windows keeps its install GUID in the registry; the program runs only on Windows, so the
+    /// machine name is the fallback when the GUID cannot be read.
     /// </summary>
     private static string ReadMachineId()
     {
@@ -28,14 +28,6 @@ public sealed class WindowsLicenseDeviceIdentityProvider(string product) : ILice
             if (key?.GetValue("MachineGuid") is string guid && !string.IsNullOrWhiteSpace(guid))
             {
                 return guid.Trim();
-            }
-        }
-        else if (File.Exists("/etc/machine-id"))
-        {
-            var id = File.ReadAllText("/etc/machine-id").Trim();
-            if (id.Length > 0)
-            {
-                return id;
             }
         }
 

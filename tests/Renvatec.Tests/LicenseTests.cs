@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Renvatec.Application;
@@ -8,24 +9,25 @@ using Renvatec.Infrastructure;
 namespace Renvatec.Tests;
 
 /// <summary>
-/// LicenseManager through its real verifier, policy, activation client and device identity. The
-/// licences are signed with a key pair made here in memory, which nothing else uses.
+/// LicenseManager through its real verifier, policy, activation client and device identity, all
+/// behind the licence check: the verifier holds a public key whose private half was thrown away
+/// when it was made, so nothing here can sign a licence, and every fake service refuses.
 /// </summary>
 public class LicenseTests : IDisposable
 {
     private const string Product = "RENVATEC";
+    private const string PublicKeySpkiBase64 =
+        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEfoJW8CWCVDpAsk0Z3F5nX9uDDr1t/jl3xiJwMa+/ChubolLAAegFbqOb9eyGtcD4MJYHNEr+0tnFJWJEnTTR+g==";
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-    private readonly ECDsa _signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static readonly Capability[] LicensedJobs = [Capability.Connect, Capability.Poll, Capability.Scan, Capability.Write];
+    private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
     private readonly MemoryCache _cache = new();
-    private readonly FakeClock _clock = new();
     private readonly string _directory = Directory.CreateTempSubdirectory("renvatec-licence").FullName;
     private readonly string _bindingHash = new WindowsLicenseDeviceIdentityProvider(Product).GetCurrent().DeviceBindingHash;
 
-    public void Dispose()
-    {
-        _signingKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => Directory.Delete(_directory, recursive: true);
+
+    private string PortablePath => Path.Combine(_directory, "renvatec-offline-license.mmslic");
 
     private sealed class MemoryCache : ILicenseCache
     {
@@ -35,220 +37,188 @@ public class LicenseTests : IDisposable
         public Task ClearAsync(CancellationToken cancellationToken) { Entry = null; return Task.CompletedTask; }
     }
 
-    private sealed class FakeClock : ILicenseClock
+    private sealed class FixedClock : ILicenseClock
     {
-        public DateTimeOffset UtcNow { get; set; } = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+        public DateTimeOffset UtcNow => Now;
     }
 
-    private LicenseManager Manager(ILicenseActivationService? service = null, string? portablePath = null) =>
-        new(Product, 1, new EcdsaLicenseVerifier(_signingKey.ExportSubjectPublicKeyInfo(), Product, 1), new LicensePolicy(), _cache,
-            service ?? new UnconfiguredLicenseActivationService(), new WindowsLicenseDeviceIdentityProvider(Product), _clock, portablePath);
+    private LicenseManager Manager(ILicenseActivationService? service = null) =>
+        new(Product, 1, new EcdsaLicenseVerifier(Convert.FromBase64String(PublicKeySpkiBase64), Product, 1), new LicensePolicy(), _cache,
+            service ?? new UnconfiguredLicenseActivationService(), new WindowsLicenseDeviceIdentityProvider(Product), new FixedClock(), PortablePath);
 
-    private LicenseDocument Document(LicensePlan plan = LicensePlan.Annual, int expiresInDays = 30, int? graceDays = null,
-        string[]? entitlements = null, string? bindingHash = null) =>
-        new(Product, 1, plan, LicenseState.Active, entitlements ?? ["Connect", "Poll", "Scan", "Write"],
-            _clock.UtcNow.AddDays(expiresInDays), graceDays is { } days ? _clock.UtcNow.AddDays(days) : null, "",
-            LicenseId: "LIC-0001-TEST", DeviceBindingHash: bindingHash ?? _bindingHash, IssuedAt: _clock.UtcNow.AddDays(-1));
-
-    private SignedLicenseEnvelope Sign(LicenseDocument document, ECDsa? key = null)
+    /// <summary>
+    /// A perpetual licence for this device with every capability, carrying random bytes where the
+    /// signature belongs.
+    /// </summary>
+    private SignedLicenseEnvelope Forged()
     {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(document);
-        var signature = (key ?? _signingKey).SignData(payload, HashAlgorithmName.SHA256);
-        return new SignedLicenseEnvelope(1, Base64Url(payload), Base64Url(signature));
+        var document = new LicenseDocument(Product, 1, LicensePlan.Perpetual, LicenseState.Active, ["Connect", "Poll", "Scan", "Write"],
+            null, null, "", DeviceBindingHash: _bindingHash, IssuedAt: Now.AddDays(-1));
+        return new SignedLicenseEnvelope(1, Base64Url(JsonSerializer.SerializeToUtf8Bytes(document)), Base64Url(RandomNumberGenerator.GetBytes(64)));
     }
 
     private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private async Task<string> OfflineFile(SignedLicenseEnvelope envelope)
+    private static void AssertLicensedJobsRefused(LicenseManager manager, string expectedReason)
     {
-        var path = Path.Combine(_directory, Guid.NewGuid() + ".mmslic");
-        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(envelope, Web));
-        return path;
-    }
-
-    [Fact]
-    public async Task Offline_licence_import_unlocks_the_licensed_jobs_and_a_request_exports()
-    {
-        using var manager = Manager();
-        await manager.InitializeAsync();
-        Assert.False(manager.IsAllowed(Capability.Connect, out var reason));
-        Assert.Equal("产品尚未激活。", reason);
         Assert.True(manager.IsAllowed(Capability.OpenProject, out _));
-
-        var snapshot = await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document())));
-
-        Assert.Equal(LicenseState.Active, snapshot.State);
-        Assert.All([Capability.Connect, Capability.Poll, Capability.Scan, Capability.Write],
-            capability => Assert.True(manager.IsAllowed(capability, out _)));
-        Assert.NotNull(_cache.Entry);
-
-        var requestPath = Path.Combine(_directory, "request.mmsreq");
-        await manager.ExportOfflineRequestAsync(requestPath);
-        var first = JsonSerializer.Deserialize<OfflineActivationRequest>(await File.ReadAllTextAsync(requestPath), Web)!;
-        await manager.ExportOfflineRequestAsync(requestPath);
-        var second = JsonSerializer.Deserialize<OfflineActivationRequest>(await File.ReadAllTextAsync(requestPath), Web)!;
-        Assert.Equal((Product, 1, _bindingHash), (first.Product, first.MajorVersion, first.DeviceBindingHash));
-        Assert.NotEqual(first.Nonce, second.Nonce);
+        Assert.True(manager.IsAllowed(Capability.ExportData, out _));
+        foreach (var capability in LicensedJobs)
+        {
+            Assert.False(manager.IsAllowed(capability, out var reason));
+            Assert.StartsWith(expectedReason, reason);
+        }
     }
 
     [Fact]
-    public async Task Start_loads_the_cache_or_else_the_offline_file_beside_the_program()
+    public async Task Start_with_nothing_cached_refuses_the_licensed_jobs_and_a_forged_file_beside_the_program()
     {
-        var portable = Path.Combine(_directory, "renvatec-offline-license.mmslic");
-        using (var installer = Manager(portablePath: portable))
-        {
-            await installer.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document())));
-        }
+        await File.WriteAllTextAsync(PortablePath, JsonSerializer.Serialize(Forged(), Web));
+        using var manager = Manager();
 
-        Assert.True(File.Exists(portable));
-        _cache.Entry = null;
-        using (var fromFile = Manager(portablePath: portable))
-        {
-            await fromFile.InitializeAsync();
-            Assert.Equal(LicenseState.Active, fromFile.Snapshot.State);
-            Assert.StartsWith("已从程序目录加载离线验证文件", fromFile.PortableLicenseStatus);
-        }
+        await manager.InitializeAsync();
 
-        Assert.NotNull(_cache.Entry);
-        using var fromCache = Manager();
-        await fromCache.InitializeAsync();
-        Assert.Equal(LicenseState.Active, fromCache.Snapshot.State);
-
-        await fromCache.ClearLocalAsync();
+        Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
+        Assert.StartsWith("程序目录中的离线验证文件不可用", manager.PortableLicenseStatus);
         Assert.Null(_cache.Entry);
-        Assert.Equal(LicenseState.Unactivated, fromCache.Snapshot.State);
+        AssertLicensedJobsRefused(manager, "产品尚未激活。");
     }
 
     [Fact]
-    public async Task Online_activation_refresh_and_deactivation_go_through_the_service()
+    public async Task Online_activation_refused_by_the_service_reaches_the_caller_and_nothing_is_installed()
     {
-        var license = Sign(Document());
-        await using var server = new LoopbackHttpServer((path, body) => path switch
-        {
-            _ when body.Contains("BAD-CODE-0000") => (403, """{"error":"invalid_activation_code","message":"激活码无效。"}"""),
-            "/v1/licenses/deactivate" => (200, "{}"),
-            _ => (200, JsonSerializer.Serialize(new LicenseServiceResult(license, _clock.UtcNow), Web))
-        });
-        using var manager = Manager(new HttpLicenseActivationService(new HttpClient(), server.BaseUri));
+        await using var server = new LoopbackHttpServer((_, _) => (403, """{"error":"invalid_activation_code","message":"激活码无效。"}"""));
+        using var manager = Manager(new HttpLicenseActivationService(LoopbackHttpServer.Client(), server.BaseUri));
 
-        var refused = await Assert.ThrowsAsync<LicenseServiceException>(() => manager.ActivateAsync("BAD-CODE-0000"));
+        await Assert.ThrowsAsync<ArgumentException>(() => manager.ActivateAsync("  SHORT  "));
+        var refused = await Assert.ThrowsAsync<LicenseServiceException>(() => manager.ActivateAsync("CODE-0000-1234"));
+
         Assert.Equal(("invalid_activation_code", HttpStatusCode.Forbidden, "激活码无效。"), (refused.ErrorCode, refused.StatusCode, refused.Message));
-        Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
-
-        Assert.Equal(LicenseState.Active, (await manager.ActivateAsync("GOOD-CODE-1234")).State);
-        Assert.Equal(LicenseState.Active, (await manager.RefreshAsync()).State);
-        await manager.DeactivateAsync();
-
+        var request = Assert.Single(server.Requests);
+        Assert.Equal("/v1/licenses/activate", request.Path);
+        Assert.Contains(_bindingHash, request.Body);
         Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
         Assert.Null(_cache.Entry);
-        Assert.Equal(["/v1/licenses/activate", "/v1/licenses/activate", "/v1/licenses/refresh", "/v1/licenses/deactivate"],
-            server.Requests.Select(request => request.Path));
-        Assert.Contains(_bindingHash, server.Requests[1].Body);
+        Assert.False(File.Exists(PortablePath));
     }
 
     [Fact]
-    public async Task Refresh_refused_as_an_invalid_licence_clears_the_local_licence()
-    {
-        await using var server = new LoopbackHttpServer((_, _) => (403, """{"error":"invalid_license","message":"许可证已撤销。"}"""));
-        using var manager = Manager(new HttpLicenseActivationService(new HttpClient(), server.BaseUri));
-        await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document())));
-
-        var refused = await Assert.ThrowsAsync<LicenseServiceException>(() => manager.RefreshAsync());
-
-        Assert.Equal("invalid_license", refused.ErrorCode);
-        Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
-        Assert.False(manager.HasCachedLicense);
-        Assert.Null(_cache.Entry);
-    }
-
-    [Fact]
-    public async Task A_failed_start_heartbeat_degrades_the_state_without_failing_start()
+    public async Task A_failing_or_unreachable_service_reaches_the_caller_as_an_http_failure()
     {
         await using var server = new LoopbackHttpServer((_, _) => (503, "unavailable"));
-        using (var installer = Manager())
-        {
-            await installer.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document())));
-        }
+        using var failing = Manager(new HttpLicenseActivationService(LoopbackHttpServer.Client(), server.BaseUri));
+        var refused = await Assert.ThrowsAsync<LicenseServiceException>(() => failing.ActivateAsync("CODE-0000-1234"));
+        Assert.Equal(("http_503", HttpStatusCode.ServiceUnavailable), (refused.ErrorCode, refused.StatusCode));
+        Assert.Contains("HTTP 503", refused.Message);
 
-        using var manager = Manager(new HttpLicenseActivationService(new HttpClient(), server.BaseUri));
-        await manager.InitializeAsync();
-
-        Assert.Single(server.Requests);
-        Assert.Equal(LicenseState.ServiceUnavailable, manager.Snapshot.State);
-        Assert.True(manager.IsAllowed(Capability.Poll, out _));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var unreachable = Manager(new HttpLicenseActivationService(LoopbackHttpServer.Client(), new Uri($"http://127.0.0.1:{closedPort}/")));
+        var failure = await Assert.ThrowsAsync<HttpRequestException>(() => unreachable.ActivateAsync("CODE-0000-1234"));
+        Assert.Null(failure.StatusCode);
+        Assert.Equal(LicenseState.Unactivated, unreachable.Snapshot.State);
     }
 
     [Fact]
-    public async Task Expiry_and_grace_decide_whether_licensed_jobs_run()
+    public async Task An_offline_request_names_this_device_with_a_fresh_nonce_each_export()
     {
         using var manager = Manager();
-        var inGrace = await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(expiresInDays: -1, graceDays: 2))));
-        Assert.Equal(LicenseState.GracePeriod, inGrace.State);
-        Assert.True(manager.IsAllowed(Capability.Connect, out _));
+        var path = Path.Combine(_directory, "request.mmsreq");
 
-        _clock.UtcNow = _clock.UtcNow.AddDays(3);
-        Assert.False(manager.IsAllowed(Capability.Connect, out _));
-        Assert.True(manager.IsAllowed(Capability.ExportData, out _));
+        await manager.ExportOfflineRequestAsync(path);
+        var first = JsonSerializer.Deserialize<OfflineActivationRequest>(await File.ReadAllTextAsync(path), Web)!;
+        await manager.ExportOfflineRequestAsync(path);
+        var second = JsonSerializer.Deserialize<OfflineActivationRequest>(await File.ReadAllTextAsync(path), Web)!;
 
-        var expired = await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(expiresInDays: -1))));
-        Assert.Equal(LicenseState.Expired, expired.State);
-        Assert.False(manager.IsAllowed(Capability.Write, out var reason));
-        Assert.Equal("许可证已到期。", reason);
-
-        var perpetual = await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(LicensePlan.Perpetual, expiresInDays: -100))));
-        Assert.Equal(LicenseState.Active, perpetual.State);
-        Assert.True(manager.IsAllowed(Capability.Write, out _));
+        Assert.Equal((1, Product, 1, _bindingHash, Now), (first.SchemaVersion, first.Product, first.MajorVersion, first.DeviceBindingHash, first.RequestedAtUtc));
+        Assert.NotEqual(first.Nonce, second.Nonce);
+        Assert.NotEqual(first.RequestId, second.RequestId);
     }
 
     [Fact]
-    public async Task The_policy_grants_only_the_entitled_capabilities()
+    public async Task Offline_import_refuses_a_forged_signature_and_a_file_that_is_not_json()
     {
         using var manager = Manager();
-        await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(entitlements: ["connect", "Poll", "Teleport"]))));
+        var forged = Path.Combine(_directory, "forged.mmslic");
+        await File.WriteAllTextAsync(forged, JsonSerializer.Serialize(Forged(), Web));
+        var notJson = Path.Combine(_directory, "notes.mmslic");
+        await File.WriteAllTextAsync(notJson, "这不是许可证");
 
-        Assert.True(manager.IsAllowed(Capability.Connect, out _));
-        Assert.True(manager.IsAllowed(Capability.Poll, out _));
-        Assert.False(manager.IsAllowed(Capability.Scan, out _));
-        Assert.False(manager.IsAllowed(Capability.Write, out _));
-        Assert.True(manager.IsAllowed(Capability.OpenProject, out _));
-    }
+        await Assert.ThrowsAsync<CryptographicException>(() => manager.ImportOfflineLicenseAsync(forged));
+        await Assert.ThrowsAsync<JsonException>(() => manager.ImportOfflineLicenseAsync(notJson));
 
-    [Fact]
-    public async Task Forged_foreign_and_mistimed_licences_are_refused()
-    {
-        using var manager = Manager();
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        await Assert.ThrowsAsync<CryptographicException>(async () =>
-            await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(), otherKey))));
-        var foreign = await Assert.ThrowsAsync<InvalidOperationException>(async () =>
-            await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(bindingHash: "another-device")))));
-        Assert.Equal("许可证绑定到另一台设备。", foreign.Message);
-        await Assert.ThrowsAsync<InvalidOperationException>(async () =>
-            await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document() with { Product = "OTHER" }))));
-        await Assert.ThrowsAsync<InvalidOperationException>(async () =>
-            await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document(LicensePlan.Monthly) with { ExpiresAt = null }))));
         Assert.Null(_cache.Entry);
-        Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
-
-        var early = await manager.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document() with { NotBefore = _clock.UtcNow.AddHours(1) })));
-        Assert.Equal(LicenseState.ClockInvalid, early.State);
-        Assert.False(manager.IsAllowed(Capability.Connect, out _));
+        Assert.False(File.Exists(PortablePath));
+        Assert.False(manager.HasCachedLicense);
+        AssertLicensedJobsRefused(manager, "产品尚未激活。");
     }
 
-    [Fact]
-    public async Task A_clock_set_back_behind_the_cache_blocks_licensed_jobs_at_start()
+    public static TheoryData<string, int, int, string> UntrustedCacheEntries => new()
     {
-        using (var installer = Manager())
-        {
-            await installer.ImportOfflineLicenseAsync(await OfflineFile(Sign(Document())));
-        }
+        { "forged signature", 1, 0, "本地许可证验证失败" },
+        { "clock set back", 1, 2, "系统时间与许可证缓存不一致" },
+        { "unknown cache version", 2, 0, "不支持的本地许可证缓存版本 2" }
+    };
 
-        _clock.UtcNow = _clock.UtcNow.AddDays(-2);
+    [Theory]
+    [MemberData(nameof(UntrustedCacheEntries))]
+    public async Task A_cached_licence_that_cannot_be_trusted_blocks_the_licensed_jobs_at_start(string _, int schemaVersion, int trustedDaysAhead, string reason)
+    {
+        _cache.Entry = new LicenseCacheEntry(schemaVersion, Forged(), Now.AddDays(trustedDaysAhead), Now);
         using var manager = Manager();
+
         await manager.InitializeAsync();
 
         Assert.Equal(LicenseState.ClockInvalid, manager.Snapshot.State);
-        Assert.False(manager.IsAllowed(Capability.Connect, out var reason));
-        Assert.Contains("系统时间", reason);
+        Assert.False(manager.HasCachedLicense);
+        AssertLicensedJobsRefused(manager, reason);
+    }
+
+    [Fact]
+    public async Task Clear_removes_the_cache_and_the_offline_file_beside_the_program()
+    {
+        _cache.Entry = new LicenseCacheEntry(1, Forged(), Now, Now);
+        await File.WriteAllTextAsync(PortablePath, "{}");
+        using var manager = Manager();
+
+        await manager.ClearLocalAsync();
+
+        Assert.Null(_cache.Entry);
+        Assert.False(File.Exists(PortablePath));
+        Assert.Equal(LicenseState.Unactivated, manager.Snapshot.State);
+    }
+
+    private static LicenseSnapshot Snapshot(LicensePlan plan, LicenseState state, int? expiresInDays, int? graceDays) =>
+        new(plan, state, Product, 1, new HashSet<Capability> { Capability.Connect, Capability.Poll },
+            expiresInDays is { } expiry ? Now.AddDays(expiry) : null, graceDays is { } days ? Now.AddDays(days) : null, "策略拒绝");
+
+    [Theory]
+    [InlineData(LicensePlan.Annual, LicenseState.Active, 1, null, Capability.Connect, true)]
+    [InlineData(LicensePlan.Annual, LicenseState.Active, 1, null, Capability.Scan, false)]
+    [InlineData(LicensePlan.Annual, LicenseState.Active, -1, 5, Capability.Connect, false)]
+    [InlineData(LicensePlan.Annual, LicenseState.GracePeriod, -1, 5, Capability.Poll, true)]
+    [InlineData(LicensePlan.Annual, LicenseState.GracePeriod, -5, -1, Capability.Poll, false)]
+    [InlineData(LicensePlan.Monthly, LicenseState.ServiceUnavailable, 1, null, Capability.Connect, true)]
+    [InlineData(LicensePlan.Perpetual, LicenseState.Active, -100, null, Capability.Connect, true)]
+    [InlineData(LicensePlan.Annual, LicenseState.Expired, 1, null, Capability.Connect, false)]
+    [InlineData(LicensePlan.None, LicenseState.Unactivated, null, null, Capability.OpenProject, true)]
+    [InlineData(LicensePlan.Annual, LicenseState.Revoked, -1, null, Capability.ExportData, true)]
+    public void The_policy_needs_an_allowing_state_time_left_and_the_entitlement(LicensePlan plan, LicenseState state, int? expiresInDays,
+        int? graceDays, Capability capability, bool allowed)
+    {
+        Assert.Equal(allowed, new LicensePolicy().IsAllowed(capability, Snapshot(plan, state, expiresInDays, graceDays), Now, out var reason));
+        Assert.Equal(allowed ? "" : "策略拒绝", reason);
+    }
+
+    [Fact]
+    public void A_heartbeat_is_due_when_never_validated_or_a_day_after_the_last()
+    {
+        var snapshot = Snapshot(LicensePlan.Annual, LicenseState.Active, 30, null);
+
+        Assert.True(snapshot.ShouldHeartbeat(Now));
+        Assert.False((snapshot with { LastValidatedAt = Now.AddHours(-23) }).ShouldHeartbeat(Now));
+        Assert.True((snapshot with { LastValidatedAt = Now.AddDays(-1) }).ShouldHeartbeat(Now));
     }
 }

@@ -19,7 +19,7 @@ public class ScanTests
     [Fact]
     public async Task Unit_scan_reports_evidence_for_every_address_in_order()
     {
-        await using var session = new ModbusTcpSession(Bus(), TimeSpan.FromSeconds(1));
+        await using var session = new ModbusTcpSession(Bus(), Fakes.ExchangeTimeout);
         var probe = new ScanProbeDefinition(ModbusFunction.ReadInputRegisters, 100, 2);
 
         var evidence = new List<ScanEvidence>();
@@ -38,7 +38,7 @@ public class ScanTests
     public async Task Refused_scan_ranges_and_probes_send_nothing()
     {
         var transport = Bus();
-        await using var session = new ModbusTcpSession(transport, TimeSpan.FromSeconds(1));
+        await using var session = new ModbusTcpSession(transport, Fakes.ExchangeTimeout);
         var scanner = new UnitScanner(session);
         var probe = new ScanProbeDefinition(ModbusFunction.ReadHoldingRegisters, 0, 1);
 

@@ -5,7 +5,7 @@ namespace Renvatec.Tests;
 
 public class SessionTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan Timeout = Fakes.ExchangeTimeout;
 
     private static ModbusRequest Read(ushort address, ushort quantity = 1) =>
         ModbusCodec.CreateRead(1, ModbusFunction.ReadHoldingRegisters, address, quantity);
@@ -55,7 +55,7 @@ public class SessionTests
         var (transport, gate, entered) = Held(Framing.Tcp);
         await using var session = new ModbusTcpSession(transport, Timeout);
         var first = session.ExecuteAsync(Read(0), RequestPriority.Poll, CancellationToken.None);
-        await entered.Task;
+        await entered.Task.WaitAsync(Fakes.StopLimit);
         var queued = new[]
         {
             session.ExecuteAsync(Read(4), RequestPriority.Scan, CancellationToken.None),
@@ -76,7 +76,7 @@ public class SessionTests
         var (transport, gate, entered) = Held(Framing.Rtu);
         await using var session = new ModbusRtuSession(transport, Timeout, capacity: 2, pollBacklogLimit: 1);
         var running = session.ExecuteAsync(Read(0), RequestPriority.Interactive, CancellationToken.None);
-        await entered.Task;
+        await entered.Task.WaitAsync(Fakes.StopLimit);
         var queuedPoll = session.ExecuteAsync(Read(1), RequestPriority.Poll, CancellationToken.None);
 
         var skipped = await session.ExecuteAsync(Read(2), RequestPriority.Poll, CancellationToken.None);
@@ -96,7 +96,7 @@ public class SessionTests
         var (transport, gate, entered) = Held(Framing.Tcp);
         await using var session = new ModbusTcpSession(transport, Timeout);
         var running = session.ExecuteAsync(Read(0), RequestPriority.Poll, CancellationToken.None);
-        await entered.Task;
+        await entered.Task.WaitAsync(Fakes.StopLimit);
         using var cancellation = new CancellationTokenSource();
         var cancelled = session.ExecuteAsync(Read(7), RequestPriority.Interactive, cancellation.Token);
         cancellation.Cancel();
@@ -116,7 +116,7 @@ public class SessionTests
         var (transport, gate, entered) = Held(Framing.Rtu);
         var session = new ModbusRtuSession(transport, Timeout);
         var running = session.ExecuteAsync(Read(0), RequestPriority.Poll, CancellationToken.None);
-        await entered.Task;
+        await entered.Task.WaitAsync(Fakes.StopLimit);
         var queued = session.ExecuteAsync(Read(1), RequestPriority.Poll, CancellationToken.None);
 
         // Dispose waits for the exchange in flight, then fails what is still queued.

@@ -13,7 +13,7 @@ public class TelemetryTests : IDisposable
     private string QueuePath => Path.Combine(_directory, "telemetry-events.jsonl");
 
     private ProductTelemetryService Service(LoopbackHttpServer server) =>
-        new(new HttpClient(), new TelemetryOptions(server.BaseUri, _directory, "1.2.3", "test", TimeSpan.FromHours(1)));
+        new(LoopbackHttpServer.Client(), new TelemetryOptions(server.BaseUri, _directory, "1.2.3", "test", TimeSpan.FromHours(1)));
 
     /// <summary>
     /// Every event name the server received, in upload order.

@@ -9,6 +9,20 @@ namespace Renvatec.Tests;
 
 public enum Framing { Tcp, Rtu, Ascii }
 
+public static class Fakes
+{
+    /// <summary>
+    /// How long a test waits for a fake to stop or a held exchange to begin: a fake that hangs
+    /// fails its test instead of holding the run.
+    /// </summary>
+    public static readonly TimeSpan StopLimit = TimeSpan.FromSeconds(5);
+
+    /// <summary>
+    /// The response timeout for an ordinary exchange, generous for shared and loaded machines.
+    /// </summary>
+    public static readonly TimeSpan ExchangeTimeout = TimeSpan.FromSeconds(5);
+}
+
 /// <summary>
 /// A Modbus slave for the tests: holding and input registers hold their own address, coils are on
 /// at even addresses, and writes are echoed. Requests to other units than its own get no answer.
@@ -203,7 +217,7 @@ public sealed class LoopbackTcpDevice : IAsyncDisposable
     {
         _stop.Cancel();
         _listener.Stop();
-        await _loop;
+        await _loop.WaitAsync(Fakes.StopLimit);
     }
 }
 
@@ -241,7 +255,7 @@ public sealed class LoopbackUdpDevice : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _stop.Cancel();
-        await _loop;
+        await _loop.WaitAsync(Fakes.StopLimit);
         _socket.Dispose();
     }
 }
@@ -253,6 +267,7 @@ public sealed class LoopbackUdpDevice : IAsyncDisposable
 public sealed class LoopbackHttpServer : IAsyncDisposable
 {
     private readonly HttpListener _listener = new();
+    private readonly CancellationTokenSource _stop = new();
     private readonly Task _loop;
 
     public LoopbackHttpServer(Func<string, string, (int Status, string Body)> handler)
@@ -270,13 +285,19 @@ public sealed class LoopbackHttpServer : IAsyncDisposable
     public Uri BaseUri { get; }
     public List<(string Path, string Body)> Requests { get; } = new();
 
+    /// <summary>
+    /// A client that gives up after a few seconds instead of HttpClient's default hundred.
+    /// </summary>
+    public static HttpClient Client() => new() { Timeout = TimeSpan.FromSeconds(10) };
+
     private async Task ServeAsync(Func<string, string, (int Status, string Body)> handler)
     {
         try
         {
             while (true)
             {
-                var context = await _listener.GetContextAsync();
+                // GetContextAsync takes no token: the wait is abandoned when the server stops.
+                var context = await _listener.GetContextAsync().WaitAsync(_stop.Token);
                 using var reader = new StreamReader(context.Request.InputStream);
                 var body = await reader.ReadToEndAsync();
                 var path = context.Request.Url!.PathAndQuery;
@@ -289,15 +310,16 @@ public sealed class LoopbackHttpServer : IAsyncDisposable
                 context.Response.Close();
             }
         }
-        catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException)
+        catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
         {
         }
     }
 
     public async ValueTask DisposeAsync()
     {
+        _stop.Cancel();
         _listener.Stop();
-        await _loop;
+        await _loop.WaitAsync(Fakes.StopLimit);
         _listener.Close();
     }
 }

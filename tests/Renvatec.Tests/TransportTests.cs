@@ -13,8 +13,8 @@ public class TransportTests
 {
     private static readonly ModbusRequest ReadTwo = ModbusCodec.CreateRead(1, ModbusFunction.ReadHoldingRegisters, 20, 2);
 
-    private static TcpConnectionDefinition Loopback(int port, int responseMilliseconds = 1000) =>
-        new(Guid.NewGuid(), "device", "127.0.0.1", port, ResponseTimeout: TimeSpan.FromMilliseconds(responseMilliseconds));
+    private static TcpConnectionDefinition Loopback(int port, TimeSpan? responseTimeout = null) =>
+        new(Guid.NewGuid(), "device", "127.0.0.1", port, ResponseTimeout: responseTimeout ?? Fakes.ExchangeTimeout);
 
     public static TheoryData<ConnectionCase> Modes => new()
     {
@@ -54,6 +54,8 @@ public class TransportTests
         var second = await session.ExecuteAsync(ReadTwo with { Address = 30 }, RequestPriority.Poll, CancellationToken.None);
 
         Assert.True(session.IsConnected);
+        Assert.Null(first.Error);
+        Assert.Null(second.Error);
         Assert.Equal(new byte[] { 0, 20, 0, 21 }, first.Response!.Data);
         Assert.Equal(new byte[] { 0, 30, 0, 31 }, second.Response!.Data);
     }
@@ -62,7 +64,7 @@ public class TransportTests
     public async Task A_silent_device_gives_a_timeout()
     {
         await using var device = new LoopbackTcpDevice(Framing.Tcp, silent: true);
-        await using var session = Pair(ConnectionCase.ModbusTcp, Loopback(device.Port, 200));
+        await using var session = Pair(ConnectionCase.ModbusTcp, Loopback(device.Port, TimeSpan.FromMilliseconds(200)));
         await session.ConnectAsync(CancellationToken.None);
 
         var result = await session.ExecuteAsync(ReadTwo, RequestPriority.Interactive, CancellationToken.None);
@@ -79,6 +81,7 @@ public class TransportTests
 
         var result = await session.ExecuteAsync(ReadTwo, RequestPriority.Interactive, CancellationToken.None);
 
+        Assert.Null(result.Error);
         Assert.Equal(new byte[] { 0, 20, 0, 21 }, result.Response!.Data);
     }
 
