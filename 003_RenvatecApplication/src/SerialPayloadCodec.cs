@@ -64,7 +64,7 @@ public static class SerialPayloadCodec
                 case 'x':
                     // Exactly two hex digits must follow x; "\x4" fails even at end of text.
                     if (index + 2 >= text.Length ||
-                        !byte.TryParse(text.AsSpan(index + 1, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte value))
+                        !byte.TryParse(text.AsSpan(index + 1, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out byte value))
                         throw new ArgumentException("\\x 后必须填写两个十六进制字符。");
                     buffer.Add(value);
                     // Skips the two digits consumed; the loop increment then moves past the last

@@ -160,10 +160,11 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
         {
             result = "failure";
             errorCategory = MainViewModel.TelemetryErrorCategory(exception);
-            // Unwraps to the innermost exception so both the message and the classification see
-            // the root cause.
+            // The exception the call threw is classified, as LicenseManager treats an
+            // HttpRequestException as the service being unavailable; the message shown is the
+            // innermost one, the root cause.
             var reason = exception.GetBaseException();
-            ShowOfflineActivation = IsServerUnavailable(reason);
+            ShowOfflineActivation = IsServerUnavailable(exception);
             OperationStatus = ShowOfflineActivation
                 ? "授权服务器无法访问：" + reason.Message + "。可使用离线激活入口。"
                 : "操作失败：" + reason.Message;

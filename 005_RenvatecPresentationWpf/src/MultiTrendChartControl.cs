@@ -50,6 +50,8 @@ public sealed class MultiTrendChartControl : FrameworkElement
             (_, _) => InvalidateVisual(),
             Dispatcher);
         timer.Start();
+        // 标签页切换会卸载再加载控件，重新加载时恢复刷新。
+        Loaded += (_, _) => timer.Start();
         Unloaded += (_, _) => timer.Stop();
     }
 

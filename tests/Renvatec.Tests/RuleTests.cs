@@ -100,6 +100,7 @@ public class SerialPayloadTests
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse("GG", SerialPayloadFormat.Hex));
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse(" ", SerialPayloadFormat.Hex));
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse(@"\x4", SerialPayloadFormat.Mixed));
+        Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse(@"\x 4", SerialPayloadFormat.Mixed));
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse(@"A\", SerialPayloadFormat.Mixed));
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse(@"\q", SerialPayloadFormat.Mixed));
         Assert.Throws<ArgumentException>(() => SerialPayloadCodec.Parse("温度", SerialPayloadFormat.Mixed));
