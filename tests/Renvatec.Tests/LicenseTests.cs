@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Renvatec.Application;
@@ -111,11 +110,7 @@ public class LicenseTests : IDisposable
         Assert.Equal(("http_503", HttpStatusCode.ServiceUnavailable), (refused.ErrorCode, refused.StatusCode));
         Assert.Contains("HTTP 503", refused.Message);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var unreachable = Manager(new HttpLicenseActivationService(LoopbackHttpServer.Client(), new Uri($"http://127.0.0.1:{closedPort}/")));
+        using var unreachable = Manager(new HttpLicenseActivationService(LoopbackHttpServer.Client(), new Uri($"http://127.0.0.1:{Fakes.ClosedPort()}/")));
         var failure = await Assert.ThrowsAsync<HttpRequestException>(() => unreachable.ActivateAsync("CODE-0000-1234"));
         Assert.Null(failure.StatusCode);
         Assert.Equal(LicenseState.Unactivated, unreachable.Snapshot.State);

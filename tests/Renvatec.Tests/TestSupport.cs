@@ -21,6 +21,18 @@ public static class Fakes
     /// The response timeout for an ordinary exchange, generous for shared and loaded machines.
     /// </summary>
     public static readonly TimeSpan ExchangeTimeout = TimeSpan.FromSeconds(5);
+
+    /// <summary>
+    /// A loopback port that was free a moment ago and that nothing listens on now.
+    /// </summary>
+    public static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }
 
 /// <summary>
@@ -272,11 +284,7 @@ public sealed class LoopbackHttpServer : IAsyncDisposable
 
     public LoopbackHttpServer(Func<string, string, (int Status, string Body)> handler)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUri = new Uri($"http://127.0.0.1:{port}/");
+        BaseUri = new Uri($"http://127.0.0.1:{Fakes.ClosedPort()}/");
         _listener.Prefixes.Add(BaseUri.ToString());
         _listener.Start();
         _loop = ServeAsync(handler);

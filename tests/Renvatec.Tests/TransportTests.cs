@@ -91,11 +91,7 @@ public class TransportTests
         await using var blank = new TcpTransport(new TcpConnectionDefinition(Guid.NewGuid(), "device", " "));
         await Assert.ThrowsAsync<ArgumentException>(() => blank.ConnectAsync(CancellationToken.None));
 
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        await using var refused = new TcpTransport(Loopback(closedPort));
+        await using var refused = new TcpTransport(Loopback(Fakes.ClosedPort()));
         await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => refused.ConnectAsync(CancellationToken.None));
         Assert.False(refused.IsConnected);
     }
