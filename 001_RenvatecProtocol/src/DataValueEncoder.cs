@@ -75,9 +75,9 @@ public static class DataValueEncoder
         {
             throw new ArgumentException(type + " 的反向换算结果必须是整数。");
         }
-        // For the 64-bit types the bounds are doubles, so they compare as 2^64 and 2^63; a rounded
-        // value equal to that bound passes this check.
-        if (rounded < minimum || rounded > maximum)
+        // For the 64-bit types the upper bounds are doubles that round up to 2^64 and 2^63, one
+        // past the largest value, so a rounded value equal to such a bound is out of range too.
+        if (rounded < minimum || rounded > maximum || (maximum >= long.MaxValue && rounded == maximum))
         {
             throw new ArgumentOutOfRangeException(nameof(value), type + " 数值超出允许范围。");
         }

@@ -130,8 +130,10 @@ public sealed class CsvDataRecorder : IAsyncDisposable
         var extension = System.IO.Path.GetExtension(requestedPath);
         var candidate = System.IO.Path.Combine(directory, $"{stem}-v2{extension}");
         var suffix = 2;
-        // Example: data.csv gives data-v2.csv, then data-v2-2.csv, data-v2-3.csv if those exist.
-        while (File.Exists(candidate))
+        // Example: data.csv gives data-v2.csv, then data-v2-2.csv, data-v2-3.csv if those exist
+        // with another header; an earlier run's file with this header is reused.
+        while (File.Exists(candidate) && new FileInfo(candidate).Length > 0
+            && !string.Equals(File.ReadLines(candidate).FirstOrDefault(), Header, StringComparison.Ordinal))
             candidate = System.IO.Path.Combine(directory, $"{stem}-v2-{suffix++}{extension}");
         return candidate;
     }

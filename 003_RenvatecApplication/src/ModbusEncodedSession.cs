@@ -73,6 +73,9 @@ public sealed class ModbusEncodedSession : IModbusSession, IAsyncDisposable
 
         await _transport.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
         await _transport.DisposeAsync().ConfigureAwait(false);
+        // The gate is taken before it is disposed, so an exchange that the closed port ends
+        // releases it first instead of failing on a disposed gate.
+        await _gate.WaitAsync().ConfigureAwait(false);
         _gate.Dispose();
     }
 }

@@ -78,9 +78,10 @@ public sealed class ModbusRtuSession : IModbusSession, IAsyncDisposable
 
                 var stopwatch = Stopwatch.StartNew();
                 var id = Guid.NewGuid().ToString("N")[..8];
-                var frame = ModbusCodec.EncodeRtu(item.Request);
                 try
                 {
+                    // Encoded inside the try, so a request that cannot be encoded fails alone.
+                    var frame = ModbusCodec.EncodeRtu(item.Request);
                     // The frame is copied for the event, so monitoring keeps its own bytes apart
                     // from the ones handed to the transport.
                     TrafficObserved?.Invoke(new TrafficFrame(DateTimeOffset.Now, TrafficDirection.Transmit, "RTU", id, frame.ToArray(), null, $"FC {(byte)item.Request.Function:00}"));

@@ -86,9 +86,11 @@ public sealed class ModbusTcpSession : IModbusSession
                 // id; after 65535 the next id is 0.
                 var transactionId = (ushort)Interlocked.Increment(ref _transactionId);
                 var frameId = transactionId.ToString();
-                var frame = ModbusCodec.EncodeTcp(item.Request, transactionId);
+                byte[] frame = [];
                 try
                 {
+                    // Encoded inside the try, so a request that cannot be encoded fails alone.
+                    frame = ModbusCodec.EncodeTcp(item.Request, transactionId);
                     // The transmit record is raised before the exchange, so observers see the
                     // request even when the exchange later fails.
                     TrafficObserved?.Invoke(new TrafficFrame(DateTimeOffset.Now, TrafficDirection.Transmit, "TCP",

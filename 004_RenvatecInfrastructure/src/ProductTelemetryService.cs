@@ -309,9 +309,9 @@ public sealed class ProductTelemetryService : ITelemetryService, IAsyncDisposabl
                 {
                     SaveSessionHeartbeat();
                 }
-                catch (IOException)
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
-                    // A locked session file must not stop the background upload loop.
+                    // A locked or unwritable session file must not stop the background upload loop.
                 }
                 lastHeartbeat = DateTimeOffset.UtcNow;
             }

@@ -490,8 +490,19 @@ public sealed class DeviceViewModel : BindableBase, IAsyncDisposable
         {
             // GetSessionAsync is re-entered on every pass, so after ResetSessionForReconnectAsync
             // clears the session the next pass opens a fresh one through ConnectAsync.
-            var result = await (await GetSessionAsync(cancellationToken))
-                .ExecuteAsync(request, priority, cancellationToken);
+            RequestResult result;
+            try
+            {
+                result = await (await GetSessionAsync(cancellationToken))
+                    .ExecuteAsync(request, priority, cancellationToken);
+            }
+            catch (Exception exception) when (attempt > 0 && exception is not OperationCanceledException)
+            {
+                // A reconnect that fails counts as a failed attempt, so the remaining attempts
+                // still run.
+                result = new RequestResult(null, exception, TimeSpan.Zero);
+            }
+
             // A skipped poll returns before RecordHealth and before any retry, so it never moves
             // the success or failure counters and never triggers a reconnect.
             if (result.Error is PollRequestSkippedException)

@@ -132,6 +132,42 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task Encoded_session_disposed_mid_exchange_returns_the_exchange_failure()
+    {
+        var (transport, gate, entered) = Held(Framing.Rtu);
+        var session = new ModbusEncodedSession(transport, Timeout, ModbusWireFormat.Rtu, "RTU");
+        var running = session.ExecuteAsync(Read(0), RequestPriority.Interactive, CancellationToken.None);
+        await entered.Task.WaitAsync(Fakes.StopLimit);
+
+        // Closing the port ends the exchange in flight with an I/O error.
+        var disposing = session.DisposeAsync().AsTask();
+        gate.SetException(new IOException("The port was closed."));
+        await disposing.WaitAsync(Fakes.StopLimit);
+
+        Assert.IsType<IOException>((await running.WaitAsync(Fakes.StopLimit)).Error);
+        Assert.True(transport.Disposed);
+    }
+
+    [Theory]
+    [InlineData(Framing.Tcp)]
+    [InlineData(Framing.Rtu)]
+    public async Task A_request_that_cannot_be_encoded_fails_alone_and_the_queue_goes_on(Framing framing)
+    {
+        var transport = FakeTransport.Slave(framing);
+        await using IModbusSession session = framing == Framing.Tcp
+            ? new ModbusTcpSession(transport, Timeout)
+            : new ModbusRtuSession(transport, Timeout);
+        // A single register write needs two value bytes; this one has none.
+        var unencodable = new ModbusRequest(1, ModbusFunction.WriteSingleRegister, 0, 1, []);
+
+        var failed = await session.ExecuteAsync(unencodable, RequestPriority.Write, CancellationToken.None).WaitAsync(Fakes.StopLimit);
+        var next = await session.ExecuteAsync(Read(3), RequestPriority.Interactive, CancellationToken.None).WaitAsync(Fakes.StopLimit);
+
+        Assert.IsType<ArgumentException>(failed.Error);
+        Assert.True(next.IsSuccess);
+    }
+
+    [Fact]
     public async Task Rtu_session_returns_a_bad_crc_as_a_failed_result()
     {
         var transport = new FakeTransport((frame, _) =>
