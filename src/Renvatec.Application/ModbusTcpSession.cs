@@ -9,8 +9,8 @@ namespace Renvatec.Application;
 /// </summary>
 public sealed class ModbusTcpSession : IModbusSession
 {
-    private readonly ITransport transport;
-    private readonly TimeSpan timeout;
+    private readonly ITransport _transport;
+    private readonly TimeSpan _timeout;
     private readonly CancellationTokenSource _shutdown = new();
     private readonly PriorityRequestQueue<WorkItem> _queue;
     /// <summary>
@@ -28,18 +28,18 @@ public sealed class ModbusTcpSession : IModbusSession
     /// </summary>
     public ModbusTcpSession(ITransport transport, TimeSpan timeout, int capacity = 256, int pollBacklogLimit = 32)
     {
-        this.transport = transport;
-        this.timeout = timeout;
+        _transport = transport;
+        _timeout = timeout;
         _queue = new PriorityRequestQueue<WorkItem>(capacity);
         _pollBacklogLimit = Math.Clamp(pollBacklogLimit, 1, capacity);
         _worker = Task.Run(ProcessQueueAsync);
     }
 
-    public bool IsConnected => transport.IsConnected;
+    public bool IsConnected => _transport.IsConnected;
     public event Action<TrafficFrame>? TrafficObserved;
 
     public Task ConnectAsync(CancellationToken cancellationToken)
-        => transport.ConnectAsync(cancellationToken);
+        => _transport.ConnectAsync(cancellationToken);
 
     public async Task<RequestResult> ExecuteAsync(
         ModbusRequest request,
@@ -95,7 +95,7 @@ public sealed class ModbusTcpSession : IModbusSession
                     // request even when the exchange later fails.
                     TrafficObserved?.Invoke(new TrafficFrame(DateTimeOffset.Now, TrafficDirection.Transmit, "TCP",
                         frameId, frame.ToArray(), null, $"FC {(byte)item.Request.Function:00}"));
-                    var responseFrame = await transport.ExchangeAsync(frame, timeout, item.CancellationToken)
+                    var responseFrame = await _transport.ExchangeAsync(frame, _timeout, item.CancellationToken)
                         .ConfigureAwait(false);
                     TrafficObserved?.Invoke(new TrafficFrame(DateTimeOffset.Now, TrafficDirection.Receive, "TCP",
                         frameId, responseFrame.ToArray(), stopwatch.Elapsed, "Response"));
@@ -149,8 +149,8 @@ public sealed class ModbusTcpSession : IModbusSession
         {
         }
 
-        await transport.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
-        await transport.DisposeAsync().ConfigureAwait(false);
+        await _transport.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
+        await _transport.DisposeAsync().ConfigureAwait(false);
         _shutdown.Dispose();
     }
 

@@ -91,15 +91,15 @@ public partial class App : System.Windows.Application
 
     private static IReadOnlyDictionary<string, object> ExceptionProperties(Exception exception, string phase)
     {
-        var base_ = exception.GetBaseException();
+        var baseException = exception.GetBaseException();
         // Fingerprint is the first 16 hex characters (8 bytes) of SHA-256 over
         // "FullTypeName|stack", grouping identical failure sites without sending the trace.
-        var stack = base_.GetType().FullName + "|" + base_.StackTrace;
+        var stack = baseException.GetType().FullName + "|" + baseException.StackTrace;
         var fingerprint = Convert.ToHexString(
             System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(stack))).Substring(0, 16);
         return new Dictionary<string, object>
         {
-            ["exceptionType"] = base_.GetType().Name,
+            ["exceptionType"] = baseException.GetType().Name,
             ["stackFingerprint"] = fingerprint,
             ["phase"] = phase
         };

@@ -50,33 +50,33 @@ public sealed record AlarmNotification(
 
 public sealed class AlarmEventViewModel : BindableBase
 {
-    private AlarmNotification notification;
+    private readonly AlarmNotification _notification;
     private DateTimeOffset? _recoveredAt;
     private DateTimeOffset? _acknowledgedAt;
     private string _value;
 
     public AlarmEventViewModel(AlarmNotification notification)
     {
-        this.notification = notification;
+        _notification = notification;
         // Value is kept apart from the notification so Recover can replace it while the other
         // fields stay as first reported.
-        _value = this.notification.Value;
+        _value = _notification.Value;
     }
 
-    public string Key => notification.Key;
-    public DateTimeOffset OccurredAt => notification.Timestamp;
+    public string Key => _notification.Key;
+    public DateTimeOffset OccurredAt => _notification.Timestamp;
     public DateTimeOffset? RecoveredAt { get => _recoveredAt; private set { if (Set(ref _recoveredAt, value)) OnPropertyChanged(nameof(State)); } }
     public DateTimeOffset? AcknowledgedAt { get => _acknowledgedAt; private set { if (Set(ref _acknowledgedAt, value)) OnPropertyChanged("IsAcknowledged"); } }
-    public string Device => notification.Device;
-    public string Window => notification.Window;
-    public string Point => notification.Point;
-    public string Address => notification.Address;
+    public string Device => _notification.Device;
+    public string Window => _notification.Window;
+    public string Point => _notification.Point;
+    public string Address => _notification.Address;
     public string Value { get => _value; private set => Set(ref _value, value); }
-    public string Unit => notification.Unit;
+    public string Unit => _notification.Unit;
     /// <summary>
     /// Any level other than Low or High shows as normal.
     /// </summary>
-    public string Level => notification.Level switch { AlarmLevel.Low => "低限", AlarmLevel.High => "高限", _ => "正常" };
+    public string Level => _notification.Level switch { AlarmLevel.Low => "低限", AlarmLevel.High => "高限", _ => "正常" };
     public bool IsActive => !RecoveredAt.HasValue;
     public string State => IsActive ? "活动" : "已恢复";
 
