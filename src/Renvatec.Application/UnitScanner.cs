@@ -66,18 +66,16 @@ public sealed class UnitScanner
         for (var address = first; address <= last; address++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var request = probe.CreateRequest((byte)address);
-            ScanEvidence evidence;
+            var request = probe.CreateRequest(address);
             var result = await _session.ExecuteAsync(request, RequestPriority.Scan, cancellationToken).ConfigureAwait(false);
             // A Modbus exception response still counts as answered. The message prefers the
             // transport error, then the device exception, then the success text.
-            evidence = new ScanEvidence(
-                (byte)address,
+            yield return new ScanEvidence(
+                address,
                 result.Response is not null,
                 result.Response?.Exception,
                 result.Elapsed,
                 result.Error?.Message ?? result.Response?.Exception?.ToString() ?? "有效响应");
-            yield return evidence;
             // The delay also follows the last address, and cancelling during the wait ends the
             // scan with an exception.
             await Task.Delay(delay, cancellationToken).ConfigureAwait(false);

@@ -172,7 +172,7 @@ public sealed class ProductTelemetryService : ITelemetryService, IAsyncDisposabl
         {
             ["durationSeconds"] = Math.Max(0L, (long)(DateTimeOffset.UtcNow - _sessionStartedAt).TotalSeconds),
             ["exitReason"] = exit,
-            ["featureUsage"] = featureUsage.ToArray(),
+            ["featureUsage"] = featureUsage,
             ["privacySafe"] = true
         };
         if (_remoteEnabled && _sampledIn && !_disabledEvents.Contains("session.ended") && PropertiesAreSafe(summary))

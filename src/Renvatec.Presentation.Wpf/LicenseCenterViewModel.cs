@@ -65,9 +65,9 @@ public sealed class LicenseCenterViewModel : BindableBase, IDisposable
     /// Prefers the entry assembly's informational version, then the executing assembly's numeric
     /// version.
     /// </summary>
-    public string ProductVersion => System.Reflection.Assembly.GetEntryAssembly()?.
-        GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
-        ?? System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "未知";
+    public string ProductVersion => Assembly.GetEntryAssembly()?
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "未知";
     public string MaskedLicenseId
     {
         get

@@ -59,7 +59,7 @@ public static class SerialPortCatalog
         {
             try
             {
-                using var child = key.OpenSubKey(childName) as Microsoft.Win32.RegistryKey;
+                using var child = key.OpenSubKey(childName);
                 if (child is not null) Visit(child, result, depth + 1);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException) { }
