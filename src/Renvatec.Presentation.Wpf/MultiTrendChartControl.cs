@@ -114,9 +114,9 @@ public sealed class MultiTrendChartControl : FrameworkElement
     protected override void OnRender(DrawingContext context)
     {
         context.DrawRectangle(Brushes.White, new Pen(Brushes.LightGray, 1), new Rect(RenderSize));
-        // Take(12) runs before the visibility filter so the index stays tied to the source
-        // position and never exceeds the twelve entries in SeriesColors.
-        var series = (SeriesSource?.Take(12).Select((task, index) => (task, index)).Where(item => item.task.IsTrendVisible)
+        // Take runs before the visibility filter so the index stays tied to the source position
+        // and never exceeds the entries in SeriesColors.
+        var series = (SeriesSource?.Take(SeriesColors.Length).Select((task, index) => (task, index)).Where(item => item.task.IsTrendVisible)
                          .Select(item => (item.task, item.index, points: VisiblePoints(item.task.TrendPoints)))
                          .Where(item => item.points.Length > 1)
                          .ToArray()) ?? [];
@@ -172,7 +172,7 @@ public sealed class MultiTrendChartControl : FrameworkElement
 
     private void UpdateToolTip(Point position)
     {
-        var series = SeriesSource?.Take(12).Where(task => task.IsTrendVisible).ToArray() ?? [];
+        var series = SeriesSource?.Take(SeriesColors.Length).Where(task => task.IsTrendVisible).ToArray() ?? [];
         if (series.Length == 0 || ActualWidth <= 20) { ToolTip = null; return; }
         var normalized = Math.Clamp((position.X - 10) / (ActualWidth - 20), 0, 1);
         var parts = new List<string>();
