@@ -315,9 +315,9 @@ public sealed class ProductTelemetryService : ITelemetryService, IAsyncDisposabl
                 }
                 lastHeartbeat = DateTimeOffset.UtcNow;
             }
-            // Each tick's flush is capped at three seconds, the same as the HttpClient timeout, so
-            // one slow upload cannot stall the loop.
-            await FlushAsync(TimeSpan.FromSeconds(3), cancellationToken).ConfigureAwait(false);
+            // Each tick's flush is capped at the HttpClient timeout, so one slow upload cannot stall
+            // the loop.
+            await FlushAsync(_client.Timeout, cancellationToken).ConfigureAwait(false);
         }
     }
 

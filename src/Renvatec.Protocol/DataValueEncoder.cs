@@ -41,7 +41,7 @@ public static class DataValueEncoder
 
         var bytes = type switch
         {
-            DisplayDataType.UInt16 => UInt16Bytes(ToInteger(raw, 0, ushort.MaxValue, "UInt16")),
+            DisplayDataType.UInt16 => UInt16Bytes((ushort)ToInteger(raw, ushort.MinValue, ushort.MaxValue, "UInt16")),
             DisplayDataType.Int16 => Int16Bytes((short)ToInteger(raw, short.MinValue, short.MaxValue, "Int16")),
             DisplayDataType.UInt32 => UInt32Bytes((uint)ToInteger(raw, uint.MinValue, uint.MaxValue, "UInt32")),
             DisplayDataType.Int32 => Int32Bytes((int)ToInteger(raw, int.MinValue, int.MaxValue, "Int32")),
@@ -95,7 +95,7 @@ public static class DataValueEncoder
         return result;
     }
 
-    private static byte[] UInt16Bytes(double value) { var data = new byte[2]; BinaryPrimitives.WriteUInt16BigEndian(data, (ushort)value); return data; }
+    private static byte[] UInt16Bytes(ushort value) { var data = new byte[2]; BinaryPrimitives.WriteUInt16BigEndian(data, value); return data; }
     private static byte[] Int16Bytes(short value) { var data = new byte[2]; BinaryPrimitives.WriteInt16BigEndian(data, value); return data; }
     private static byte[] UInt32Bytes(uint value) { var data = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(data, value); return data; }
     private static byte[] Int32Bytes(int value) { var data = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(data, value); return data; }
