@@ -20,7 +20,7 @@ public static class SerialPayloadCodec
     public static string Format(ReadOnlySpan<byte> data, SerialPayloadFormat format) => format switch
     {
         SerialPayloadFormat.Hex => string.Join(" ",
-            Convert.ToHexString(data).Replace("-", " ").Chunk(2).Select(static chunk => new string(chunk))),
+            Convert.ToHexString(data).Chunk(2).Select(static chunk => new string(chunk))),
         SerialPayloadFormat.Ascii => System.Text.Encoding.ASCII.GetString(data),
         SerialPayloadFormat.Mixed => FormatMixed(data),
         _ => throw new ArgumentOutOfRangeException(nameof(format))
