@@ -89,7 +89,7 @@ public partial class App : System.Windows.Application
         MessageBox.Show(message, "Modbus Master Studio", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
-    private static IReadOnlyDictionary<string, object> ExceptionProperties(Exception exception, string phase)
+    private static IReadOnlyDictionary<string, object?> ExceptionProperties(Exception exception, string phase)
     {
         var baseException = exception.GetBaseException();
         // Fingerprint is the first 16 hex characters (8 bytes) of SHA-256 over
@@ -97,7 +97,7 @@ public partial class App : System.Windows.Application
         var stack = baseException.GetType().FullName + "|" + baseException.StackTrace;
         var fingerprint = Convert.ToHexString(
             System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(stack))).Substring(0, 16);
-        return new Dictionary<string, object>
+        return new Dictionary<string, object?>
         {
             ["exceptionType"] = baseException.GetType().Name,
             ["stackFingerprint"] = fingerprint,
